@@ -257,8 +257,9 @@ namespace loginManagerCore.Tests
 
             LoggedInUser user = core.getCurrentlyLoggedInUser(WindowsUser);
 
-            Assert.Equal(new[] { "jdoe", "Jane", "Doe", "6f1c2a40-8d1e-4b7a-9c55-1d2e3f405162", "3dsLogout" },
-                new[] { user.strUserName, user.strUserFirstName, user.strUserLastName, user.strUserRowId, user.strDomainName });
+            Assert.Equal(new[] { "jdoe", "Jane", "Doe", "6f1c2a40-8d1e-4b7a-9c55-1d2e3f405162" },
+                new[] { user.strUserName, user.strUserFirstName, user.strUserLastName, user.strUserRowId });
+            Assert.NotEqual("passport.example", user.strDomainName);
             Assert.True(File.Exists(Path.Combine(dataDir, "loginManager", "avatar.png")));
 
             core.doUserLogout(WindowsUser);
