@@ -100,7 +100,7 @@ namespace loginManagerCore
             inputXmlStream.Close();
 
             //convert the xml data to bytes
-            byte[] inputBytes = Encoding.ASCII.GetBytes(inputXmlData);
+            byte[] inputBytes = Encoding.UTF8.GetBytes(inputXmlData);
             //write the xml data to the crypto stream
             CryptoStream cs = new CryptoStream(outputStream, provider.CreateEncryptor(), CryptoStreamMode.Write);
             //this writes it out to the XML file stream
@@ -193,7 +193,7 @@ namespace loginManagerCore
             }
 
             //convert the file to a memory stream for serialization purposes
-            MemoryStream memStreamOutput = new MemoryStream(Encoding.ASCII.GetBytes(strOutput));
+            MemoryStream memStreamOutput = new MemoryStream(Encoding.UTF8.GetBytes(strOutput));
 
             //close up the open streams
             reader.Close();

@@ -749,7 +749,7 @@ namespace loginManagerCore
                     { //token has expired
                         refreshAccessToken(ref currUserData, windowsUserName);
                     }
-                    ret = currUserData.idpUrl + "/nidp/app?id=dtsso&mid=" + currUserData.machineId + "&token=" + currUserData.accessToken + "&target=" + destUrl;
+                    ret = currUserData.idpUrl + "/nidp/app?id=dtsso&mid=" + currUserData.machineId + "&token=" + currUserData.accessToken + "&target=" + Uri.EscapeDataString(destUrl);
                 }
             }
             logmsg = "Formatted access url returned for: " + destUrl;

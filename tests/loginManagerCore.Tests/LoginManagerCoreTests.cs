@@ -220,12 +220,12 @@ namespace loginManagerCore.Tests
             core.doUserLogin("jdoe", Password, WindowsUser, url);
             string expired = StoredSession().accessToken;
 
-            string accessUrl = core.formatAccessUrl("https://dest.example/page", WindowsUser);
+            string accessUrl = core.formatAccessUrl("https://dest.example/page?a=1&b=2", WindowsUser);
 
             userSessionData stored = StoredSession();
             Assert.NotEqual(expired, stored.accessToken);
             Assert.Equal(url + "/nidp/app?id=dtsso&mid=" + stored.machineId + "&token=" + stored.accessToken
-                + "&target=https://dest.example/page", accessUrl);
+                + "&target=https%3A%2F%2Fdest.example%2Fpage%3Fa%3D1%26b%3D2", accessUrl);
         }
 
         [Fact]
@@ -302,12 +302,12 @@ namespace loginManagerCore.Tests
         public void EncryptedXmlFilesRoundTripAndAMissingFileGivesTheDefault()
         {
             string file = Path.Combine(dataDir, "session.xml");
-            var session = new userSessionData { username = "jdoe", password = "secret", refreshToken = "r1" };
+            var session = new userSessionData { username = "jdoe", firstname = "Renée", password = "secret", refreshToken = "r1" };
 
             XmlSerialization.WriteToXmlFile(file, session);
             Assert.DoesNotContain("jdoe", File.ReadAllText(file));
             userSessionData read = XmlSerialization.ReadFromXmlFile<userSessionData>(file);
-            Assert.Equal(new[] { "jdoe", null, "r1" }, new[] { read.username, read.password, read.refreshToken });
+            Assert.Equal(new[] { "jdoe", "Renée", null, "r1" }, new[] { read.username, read.firstname, read.password, read.refreshToken });
 
             XmlSerialization.WriteToXmlStream(new FileStream(file, FileMode.Create), new userSessionData { username = "rroe" });
             Assert.Equal("rroe", XmlSerialization.ReadFromXmlFile<userSessionData>(file).username);
