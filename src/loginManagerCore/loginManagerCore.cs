@@ -105,8 +105,7 @@ namespace loginManagerCore
                     }
                     else
                     {
-                        String jsonresponse = "";
-                        jsonresponse = mLoginPageJSONRawData = SWHttpService.GetUserInformation(SWHttpService.GetPassportUrl(), SWHttpService.GetCASCookie());
+                        String jsonresponse = mLoginPageJSONRawData = SWHttpService.GetUserInformation(SWHttpService.GetPassportUrl(), SWHttpService.GetCASCookie());
 
                         decodedToken = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(jsonresponse);
 
@@ -264,7 +263,7 @@ namespace loginManagerCore
 
                 logMessage(logmsg);
 
-                webResponse = (HttpWebResponse)httpRequest.GetResponse();
+                webResponse = httpRequest.GetResponse();
             }
             catch (WebException excep)
             {
@@ -363,7 +362,7 @@ namespace loginManagerCore
                 
                 logmsg = "Assertions from server: ";
                 logMessage(logmsg);
-                (this).writeJWTDecodedPayloadToLog(accessTokenPayload);
+                writeJWTDecodedPayloadToLog(accessTokenPayload);
                 
             }
             else
@@ -399,11 +398,11 @@ namespace loginManagerCore
                 else
                 {
                     logMessage("Login Failed!!");
-                    throw new LoginManagerException(loginManagerStatusCode.INVALID_AUTHENTICATION_CREDENTIALS); ;
+                    throw new LoginManagerException(loginManagerStatusCode.INVALID_AUTHENTICATION_CREDENTIALS);
                 }
             }
 
-            return getCurrentlyLoggedInUser(windowsUserName); ;
+            return getCurrentlyLoggedInUser(windowsUserName);
         }
 
         public LoggedInUser getCurrentlyLoggedInUser(string windowsUserName)
@@ -465,7 +464,7 @@ namespace loginManagerCore
 
                     logmsg = "Sending logout request to: " + logoutUri;
                     logMessage(logmsg);
-                    webResponse = (HttpWebResponse)httpRequest.GetResponse();
+                    webResponse = httpRequest.GetResponse();
                 }
                 catch (WebException excep)
                 {
@@ -549,11 +548,10 @@ namespace loginManagerCore
                 //Write to log all contents of access token decoded
                 if (DebugModeOn == true)
                 {
-                    dynamic jwDecodedPayload = jwDecodedtoken;
-                    System.Text.StringBuilder sb = new System.Text.StringBuilder();
-                    foreach (KeyValuePair<string, object> l in jwDecodedPayload)
+                    StringBuilder sb = new StringBuilder();
+                    foreach (KeyValuePair<string, object> l in jwDecodedtoken)
                     {
-                        sb.AppendFormat("{0} -  {1}{2}", l.Key.ToString(), l.Value.ToString(), Environment.NewLine);
+                        sb.AppendFormat("{0} -  {1}{2}", l.Key, l.Value.ToString(), Environment.NewLine);
                     }
                     logMessage(sb.ToString());
                 }
@@ -576,7 +574,7 @@ namespace loginManagerCore
                 string decodedTk = Encoding.UTF8.GetString(Convert.FromBase64String(payload));
                 try
                 {
-                    jsonPayload = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(decodedTk.ToString());
+                    jsonPayload = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(decodedTk);
                 }
                 catch (ArgumentException)
                 {//possibly user has encrypted the access token and JSON deserialization fails
@@ -628,7 +626,7 @@ namespace loginManagerCore
                     logMessage(logmsg);
                     logmsg = "Request payload data: " + postDataRaw;
                     logMessage(logmsg);
-                    webResponse = (HttpWebResponse)httpRequest.GetResponse();
+                    webResponse = httpRequest.GetResponse();
                 }
                 catch (WebException excep)
                 {
