@@ -68,8 +68,8 @@ namespace loginManagerCore
         private string getMachineId(string windowsUserName)
         {
             //get device id from MiscUtils
-            string decvcid = MiscUtils.GetUniqueName();
-            return MiscUtils.GetStringHash(windowsUserName + decvcid);
+            string deviceId = MiscUtils.GetUniqueName();
+            return MiscUtils.GetStringHash(windowsUserName + deviceId);
         }
 
         private bool isMachineIdValid(string idIn, string windowsUserName)
@@ -676,10 +676,10 @@ namespace loginManagerCore
             }
         }
 
-        private Boolean acessTokenValid(dynamic accesToken)
+        private Boolean acessTokenValid(dynamic accessTokenPayload)
         {
             // Return false if Access token has expired
-            dynamic expIn = accesToken["exp"];
+            dynamic expIn = accessTokenPayload["exp"];
             DateTime currentDate = DateTime.UtcNow;
             DateTime epochStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 

@@ -26,7 +26,7 @@ namespace loginManagerCore {
         public string machineId = null;
         /// <summary> If set, this user is logged in. </summary>
         public bool isLoggedIn = false;
-        /// <summary> The identity provider&#39;s URL. </summary>
+        /// <summary> The identity provider's URL. </summary>
         public string idpUrl = null;
         /// <summary> The cookie domain. </summary>
         public string cookiedomain = null;
